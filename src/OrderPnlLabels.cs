@@ -49,6 +49,35 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 		private ChartTrader					_chartTrader;
 		private AccountSelector				_chartTraderAccountSelector;
 
+		protected override void OnStateChange()
+		{
+			if (State == State.SetDefaults)
+			{
+				Name = "OrderPnlLabels";
+				IsOverlay = true;
+				VisibleInfoRangePoints = true;
+				VisibleInfoRangeTicks = true;
+				VisibleInfoAmount = true;
+				MarkerShift = 0;
+			}
+			else if (State == State.Configure)
+			{
+				_orders = new List<Order>();
+			}
+			else if (State == State.Historical)
+			{
+				if (ChartControl != null && !_init)
+				{
+					_init = true;
+					ChartControl.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(WPF_Init));
+				}
+			}
+			else if (State == State.Terminated)
+			{
+				if (_init)
+					ChartControl.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(WPF_Cleanup));
+			}
+		}
 
 		protected override void OnBarUpdate()
 		{
@@ -267,7 +296,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 
 		bool IsActiveOrder(Order order)
 		{
-			return (order.OrderState == OrderState.Initialized || order.OrderState == OrderState.Accepted || order.OrderState == OrderState.ChangePending || order.OrderState == OrderState.PartFilled || order.OrderState == OrderState.TriggerPending);
+			return (order.OrderState == OrderState.Initialized || order.OrderState == OrderState.Accepted || order.OrderState == OrderState.ChangePending || order.OrderState == OrderState.PartFilled || order.OrderState == OrderState.TriggerPending || order.OrderState == OrderState.Working);
 		}
 
 		private void Print2(DateTime time, string text)
@@ -295,9 +324,52 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 			CreateWPFControls();
 		}
 
+		private void CreateWPFControls()
+		{
+			_chartWindow = ChartControl.OwnerChart;
+			_chartTrader = _chartWindow.FindFirst("ChartWindowChartTraderControl") as ChartTrader;
+			_chartTraderAccountSelector = _chartWindow.FindFirst("ChartTraderControlAccountSelector") as AccountSelector;
+			_chartTraderAccountSelector.SelectionChanged += OnAccountSelectionChanged;
+			SetAccount(_chartTraderAccountSelector.SelectedAccount);
+		}
+
+		private void OnAccountSelectionChanged(object sender, EventArgs e)
+		{
+			SetAccount(_chartTraderAccountSelector.SelectedAccount);
+		}
+
+		// Follows the account: its active orders and open position on this instrument, then its updates.
+		private void SetAccount(Account account)
+		{
+			if (_account != null)
+			{
+				_account.OrderUpdate -= OnAccountOrderUpdate;
+				_account.PositionUpdate -= OnAccountPositionUpdate;
+			}
+
+			_account = account;
+			_orders.Clear();
+			_position = null;
+
+			if (_account == null)
+				return;
+
+			_orders.AddRange(_account.Orders.Where(o => o.Instrument == Instrument && IsActiveOrder(o)));
+			_position = _account.Positions.FirstOrDefault(p => p.Instrument == Instrument && p.MarketPosition != MarketPosition.Flat);
+
+			_account.OrderUpdate += OnAccountOrderUpdate;
+			_account.PositionUpdate += OnAccountPositionUpdate;
+		}
+
 		private void WPF_Cleanup()
 		{
 			DisposeWPFControls();
+		}
+
+		private void DisposeWPFControls()
+		{
+			_chartTraderAccountSelector.SelectionChanged -= OnAccountSelectionChanged;
+			SetAccount(null);
 		}
 	}
 }
