@@ -149,13 +149,11 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 			
 			base.OnRender(chartControl, chartScale);
 			
-			AntialiasMode tmpAntialiasModeOld = RenderTarget.AntialiasMode;
-			RenderTarget.AntialiasMode = AntialiasMode.PerPrimitive;
-			
-			// The antialias mode has already been changed here but is not restored when this
-			// returns early.
 			if (_chartTrader == null)
 				return;
+			
+			AntialiasMode tmpAntialiasModeOld = RenderTarget.AntialiasMode;
+			RenderTarget.AntialiasMode = AntialiasMode.PerPrimitive;
 			
 			var stop = _chartTrader.Properties.ProfitTarget.Brush.ToDxBrush(RenderTarget);
 			
@@ -202,10 +200,10 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 					txt.Metrics.Width + 6f,
 					txt.Metrics.Height + 3f);
 				
-				// Limit orders use the stop-loss colour and all other orders use the profit-target
+				// Limit orders use the profit-target colour and all other orders use the stop-loss
 				// colour, each with black or white text picked for contrast.
-				RenderTarget.FillRectangle(rect, o.OrderType == OrderType.Limit ? stopLine : stop);
-				RenderTarget.DrawText(text, tf, rect, o.OrderType == OrderType.Limit ? stopTextLine : stopText);
+				RenderTarget.FillRectangle(rect, o.OrderType == OrderType.Limit ? stop : stopLine);
+				RenderTarget.DrawText(text, tf, rect, o.OrderType == OrderType.Limit ? stopText : stopTextLine);
 
 				RenderTarget.DrawRectangle(rect, otherText);
 			}
