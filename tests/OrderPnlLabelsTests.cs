@@ -85,4 +85,34 @@ public class OrderPnlLabelsTests
 		_selector.SelectedAccount = _account;
 		Assert.Equal(new Order[0], Field(indicator, "_orders"));
 	}
+
+	[Fact]
+	public void LabelsExitOrdersByTheirDistanceFromThePosition()
+	{
+		var indicator = Start();
+		Func<Order, string> text = o => (string)typeof(OrderPnlLabels).GetMethod("GetOrderText", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(indicator, new object[] { o });
+		var sellLimit = MakeOrder(OrderAction.Sell, OrderType.Limit, 101.25, 0);
+		var buyLimit = MakeOrder(OrderAction.BuyToCover, OrderType.Limit, 99, 0);
+
+		Assert.Equal("-0.50P -2T -$50.00", text(_stop));
+		Assert.Equal("+1.25P +5T +$125.00", text(sellLimit));
+		Assert.Equal("", text(buyLimit));
+
+		indicator.VisibleInfoRangePoints = false;
+		Assert.Equal("-2T -$50.00", text(_stop));
+		indicator.VisibleInfoRangePoints = true;
+		indicator.VisibleInfoRangeTicks = false;
+		Assert.Equal("-0.50P -$50.00", text(_stop));
+		indicator.VisibleInfoRangeTicks = true;
+		indicator.VisibleInfoAmount = false;
+		Assert.Equal("-0.50P -2T", text(_stop));
+		indicator.VisibleInfoAmount = true;
+
+		_account.UpdatePosition(_position, MarketPosition.Short, 2);
+		Assert.Equal("+1.00P +4T +$100.00", text(buyLimit));
+		Assert.Equal("", text(sellLimit));
+
+		_account.UpdatePosition(_position, MarketPosition.Flat, 0);
+		Assert.Equal("", text(buyLimit));
+	}
 }
