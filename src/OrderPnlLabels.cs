@@ -109,7 +109,8 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 						$"OnOrderUpdate === Remove from list {e.Order}"
 					));
 					
-					_orders.Remove(e.Order);
+					lock (_orders)
+						_orders.Remove(e.Order);
 				}
 			}
 			else if (IsActiveOrder(e.Order))
@@ -118,7 +119,8 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 					$"OnOrderUpdate === Add to list {e.Order}"
 				));
 				
-				_orders.Add(e.Order);
+				lock (_orders)
+					_orders.Add(e.Order);
 			}
 		}
 		
@@ -172,7 +174,12 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 			// MarkerShift pixels.
 			var rightX = ChartPanel.W - (ChartPanel.W * _chartTrader.Properties.OrderDisplayBarLength * 0.01f) + MarkerShift;
 
-			foreach (var o in _orders)
+			// Order updates change the list on another thread, so a copy taken under the lock is drawn.
+			Order[] orders;
+			lock (_orders)
+				orders = _orders.ToArray();
+
+			foreach (var o in orders)
 			{
 				// Orders can leave the active states between updates and rendering, so each one is
 				// checked again here.
@@ -206,6 +213,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 				RenderTarget.DrawText(text, tf, rect, o.OrderType == OrderType.Limit ? stopText : stopTextLine);
 
 				RenderTarget.DrawRectangle(rect, otherText);
+				txt.Dispose();
 			}
 			
 			// Direct2D brushes and the text format are created on every render, so they are
@@ -346,13 +354,15 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 			}
 
 			_account = account;
-			_orders.Clear();
+			lock (_orders)
+				_orders.Clear();
 			_position = null;
 
 			if (_account == null)
 				return;
 
-			_orders.AddRange(_account.Orders.Where(o => o.Instrument == Instrument && IsActiveOrder(o)));
+			lock (_orders)
+				_orders.AddRange(_account.Orders.Where(o => o.Instrument == Instrument && IsActiveOrder(o)));
 			_position = _account.Positions.FirstOrDefault(p => p.Instrument == Instrument && p.MarketPosition != MarketPosition.Flat);
 
 			_account.OrderUpdate += OnAccountOrderUpdate;
