@@ -253,16 +253,19 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 
 		string GetOrderText(Order o)
 		{
+			// Position updates arrive on another thread, so the position is read once.
+			var position = _position;
+
 			// With no open position there is no average price to measure from, so no label is
 			// drawn.
-			if (_position == null)
+			if (position == null)
 				return "";
 
 			double amount = 0;
 
 			string ret = "";
 
-			if (_position.MarketPosition == MarketPosition.Long)
+			if (position.MarketPosition == MarketPosition.Long)
 			{
 				// An order on the same side as the position adds to it rather than exiting it, so
 				// it gets no label.
@@ -272,16 +275,16 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 				// Distance is price minus average for a long, so a gain is positive whether the
 				// order is a target above or a stop below. Example: long at 100.00, sell stop at
 				// 99.50 gives -0.50.
-				amount = (o.LimitPrice > 0 ? o.LimitPrice : o.StopPrice) - _position.AveragePrice;
+				amount = (o.LimitPrice > 0 ? o.LimitPrice : o.StopPrice) - position.AveragePrice;
 			}
-			else if (_position.MarketPosition == MarketPosition.Short)
+			else if (position.MarketPosition == MarketPosition.Short)
 			{
 				if (o.OrderAction == OrderAction.Sell || o.OrderAction == OrderAction.SellShort)
 					return ret;
 
 				// For a short the sign flips: average minus order price, so a buy target below
 				// entry shows as a gain.
-				amount = _position.AveragePrice - (o.LimitPrice > 0 ? o.LimitPrice : o.StopPrice);
+				amount = position.AveragePrice - (o.LimitPrice > 0 ? o.LimitPrice : o.StopPrice);
 			}
 
 			// Money value is the point distance times order quantity times point value. Example:
