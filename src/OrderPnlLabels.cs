@@ -154,16 +154,16 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 			if (_chartTrader == null)
 				return;
 			
-			AntialiasMode tmpAntialiasModeOld = RenderTarget.AntialiasMode;
+			AntialiasMode oldAntialiasMode = RenderTarget.AntialiasMode;
 			RenderTarget.AntialiasMode = AntialiasMode.PerPrimitive;
 			
-			var stop = _chartTrader.Properties.ProfitTarget.Brush.ToDxBrush(RenderTarget);
+			var targetBrush = _chartTrader.Properties.ProfitTarget.Brush.ToDxBrush(RenderTarget);
 			
-			var stopText = GetContrastTextBrush(_chartTrader.Properties.ProfitTarget.Brush).ToDxBrush(RenderTarget);
-			var stopLine = _chartTrader.Properties.StopLoss.Brush.ToDxBrush(RenderTarget);
+			var targetTextBrush = GetContrastTextBrush(_chartTrader.Properties.ProfitTarget.Brush).ToDxBrush(RenderTarget);
+			var stopBrush = _chartTrader.Properties.StopLoss.Brush.ToDxBrush(RenderTarget);
 			
-			var stopTextLine = GetContrastTextBrush(_chartTrader.Properties.StopLoss.Brush).ToDxBrush(RenderTarget);
-			var otherText = GetContrastTextBrush(chartControl.Properties.ChartBackground).ToDxBrush(RenderTarget);
+			var stopTextBrush = GetContrastTextBrush(_chartTrader.Properties.StopLoss.Brush).ToDxBrush(RenderTarget);
+			var borderBrush = GetContrastTextBrush(chartControl.Properties.ChartBackground).ToDxBrush(RenderTarget);
 			
 			var tf = chartControl.Properties.LabelFont.ToDirectWriteTextFormat();
 			tf.ParagraphAlignment = ParagraphAlignment.Center;
@@ -209,24 +209,24 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 				
 				// Limit orders use the profit-target colour and all other orders use the stop-loss
 				// colour, each with black or white text picked for contrast.
-				RenderTarget.FillRectangle(rect, o.OrderType == OrderType.Limit ? stop : stopLine);
-				RenderTarget.DrawText(text, tf, rect, o.OrderType == OrderType.Limit ? stopText : stopTextLine);
+				RenderTarget.FillRectangle(rect, o.OrderType == OrderType.Limit ? targetBrush : stopBrush);
+				RenderTarget.DrawText(text, tf, rect, o.OrderType == OrderType.Limit ? targetTextBrush : stopTextBrush);
 
-				RenderTarget.DrawRectangle(rect, otherText);
+				RenderTarget.DrawRectangle(rect, borderBrush);
 				txt.Dispose();
 			}
 			
 			// Direct2D brushes and the text format are created on every render, so they are
 			// disposed each frame.
-			stop.Dispose();
-			stopText.Dispose();
-			stopLine.Dispose();
-			stopTextLine.Dispose();
-			otherText.Dispose();
+			targetBrush.Dispose();
+			targetTextBrush.Dispose();
+			stopBrush.Dispose();
+			stopTextBrush.Dispose();
+			borderBrush.Dispose();
 			
 			tf.Dispose();
 
-			RenderTarget.AntialiasMode = tmpAntialiasModeOld;
+			RenderTarget.AntialiasMode = oldAntialiasMode;
 		}
 
 		private System.Windows.Media.Brush GetContrastTextBrush(System.Windows.Media.Brush background)
