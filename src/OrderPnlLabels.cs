@@ -289,7 +289,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 
 			// Money value is the point distance times order quantity times point value. Example:
 			// 0.50 points, 2 contracts, point value 50 gives 50.
-			double e = amount * o.Quantity * Instrument.MasterInstrument.PointValue;
+			double money = amount * o.Quantity * Instrument.MasterInstrument.PointValue;
 			
 			if (VisibleInfoRangePoints)
 				ret += $"{(amount > 0 ? "+" : "-")}{Instrument.MasterInstrument.FormatPrice(Math.Abs(amount))}P";
@@ -298,7 +298,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 				ret += $"{(ret.Length <= 0 ? "" : " ")}{(amount > 0 ? "+" : "-")}{(int)Math.Round(Math.Abs(amount) / TickSize)}T";
 
 			if (VisibleInfoAmount)
-				ret += $"{(ret.Length <= 0 ? "" : " ")}{(amount > 0 ? "+" : "-")}{Core.Globals.FormatCurrency(Math.Abs(e))}";
+				ret += $"{(ret.Length <= 0 ? "" : " ")}{(amount > 0 ? "+" : "-")}{Core.Globals.FormatCurrency(Math.Abs(money))}";
 			
 			return ret;
 		}
