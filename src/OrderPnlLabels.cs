@@ -89,12 +89,12 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 			if (e.Order.Instrument != Instrument)
 				return;
 			
-			Print2(e.Time, string.Format("{0}",
+			PrintDebug(e.Time, string.Format("{0}",
 				$"OnOrderUpdate === {e.Order}" 
 				));
 			
 			if (e.Error != ErrorCode.NoError)
-				Print2(e.Time, string.Format("{0}",
+				PrintDebug(e.Time, string.Format("{0}",
 								$"OnOrderUpdate === ERROR: {e.Error} comment: {e.Comment}" 
 								));
 		
@@ -105,7 +105,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 				// the list.
 				if (Order.IsTerminalState(e.OrderState))
 				{
-					Print2(e.Time, string.Format("{0}",
+					PrintDebug(e.Time, string.Format("{0}",
 						$"OnOrderUpdate === Remove from list {e.Order}"
 					));
 					
@@ -115,7 +115,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 			}
 			else if (IsActiveOrder(e.Order))
 			{
-				Print2(e.Time, string.Format("{0}",
+				PrintDebug(e.Time, string.Format("{0}",
 					$"OnOrderUpdate === Add to list {e.Order}"
 				));
 				
@@ -129,7 +129,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 			if (e.Position.Instrument != Instrument)
 				return;
 			
-			Print2(string.Format("{0}",
+			PrintDebug(string.Format("{0}",
 				$"OnPositionUpdate === {e.Position}"
 			));
 
@@ -308,7 +308,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 			return (order.OrderState == OrderState.Initialized || order.OrderState == OrderState.Accepted || order.OrderState == OrderState.ChangePending || order.OrderState == OrderState.PartFilled || order.OrderState == OrderState.TriggerPending || order.OrderState == OrderState.Working);
 		}
 
-		private void Print2(DateTime time, string text)
+		private void PrintDebug(DateTime time, string text)
 		{
 			if (!_debugInfo)
 				return;
@@ -316,7 +316,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 				Print($"[{Name}] {time.ToString("yyyy.MM.dd HH:mm:ss")} : " + text);
 		}
 
-		private void Print2(string text)
+		private void PrintDebug(string text)
 		{
 			if (!_debugInfo)
 				return;
