@@ -139,7 +139,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 				// FLAT
 				_position = null;
 			else
-				// UDPATE
+				// UPDATE
 				_position = e.Position;
 
 		}
@@ -194,7 +194,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 					continue;
 				
 				var txt = new TextLayout(Core.Globals.DirectWriteFactory, text, tf, ChartPanel.W, ChartPanel.H);
-				var left = (float)(rightX - 3f - txt.Metrics.Width);
+				var left = rightX - 3f - txt.Metrics.Width;
 				
 				// Limit orders are placed at LimitPrice, stop orders at StopPrice; a zero limit
 				// price means the order has none, so the stop price is used. The label is centred
