@@ -327,8 +327,8 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 		private void WPF_Init()
 		{
 			// CHART WINDOW
-			ChartTraderVisibility visibility = ChartTraderVisibility.Visible; // set ChartTrader to always be shown for accessing buttons
-			ChartHelper.SetChartTraderVisibility(ChartControl, visibility);
+			// set ChartTrader to always be shown for accessing buttons
+			ChartHelper.SetChartTraderVisibility(ChartControl, ChartTraderVisibility.Visible);
 				
 			CreateWPFControls();
 		}
